@@ -198,7 +198,7 @@ public sealed class Network : IDisposable {
         }
         throw new ClientFailure("networkUnavailable");
     }
-    public async Task<T> GetJson<T>(string url, int limit = 1_048_576, int seconds = 15) => Json.Read<T>(Encoding.UTF8.GetString(await GetBytes(url, limit, seconds)));
+    public async Task<T> GetJson<T>(string url, long limit = 1_048_576, int seconds = 15) => Json.Read<T>(Encoding.UTF8.GetString(await GetBytes(url, limit, seconds)));
     public async Task PostJson(string address, object value, int seconds = 8) {
         var uri = Address(address);
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
@@ -208,7 +208,7 @@ public sealed class Network : IDisposable {
         using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
         if (!response.IsSuccessStatusCode) throw new ClientFailure("networkUnavailable");
     }
-    public async Task<byte[]> GetBytes(string url, int limit = 33_554_432, int seconds = 15) {
+    public async Task<byte[]> GetBytes(string url, long limit = 33_554_432, int seconds = 15) {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
         using var response = await Get(url, timeout.Token);
         await using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net.Http.Headers;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -12,6 +13,19 @@ public sealed class Updates(Network network, Profile profile, SettingsStore sett
     public static bool Newer(string candidate, string current)
     {
         return Version.TryParse(candidate, out var first) && Version.TryParse(current, out var second) && first > second;
+    }
+
+    public async Task<UpdatePlan?> Check(bool play, Action<double> progress)
+    {
+        if (string.IsNullOrEmpty(profile.Updates.RuntimeManifestUrl)) return null;
+        var feed = await network.GetJson<RuntimeFeed>(profile.Updates.RuntimeManifestUrl, 1L << 20, 15);
+        if (!Newer(feed.Version, version) || !feed.Platforms.TryGetValue(RuntimeInformation.RuntimeIdentifier, out var asset)) return null;
+        var nonce = Guid.NewGuid().ToString("D");
+        // The download lands in the per-profile Updates folder, the only place Apply accepts.
+        var source = Path.Combine(settings.Root, "Updates", nonce + ".exe");
+        await network.Download(new Uri(Network.Address(profile.Updates.RuntimeManifestUrl), asset.Url).AbsoluteUri, source, asset.Bytes, asset.Sha256, progress);
+        using var self = Process.GetCurrentProcess();
+        return new UpdatePlan { Nonce = nonce, CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), Parent = Environment.ProcessId, ParentStarted = self.StartTime.ToUniversalTime().Ticks, Target = executable, Source = source, Hash = asset.Sha256.ToLowerInvariant(), Bytes = asset.Bytes, Play = play, ProfileId = profile.ProfileId, Version = feed.Version };
     }
 
     public async Task Start(UpdatePlan plan)

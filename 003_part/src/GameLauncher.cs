@@ -167,7 +167,7 @@ public static class GameLauncher {
         // This fallback catches errors written before the first poll, or lines the live loop never
         // reached.
         if (message == null) using (StringReader scan = new StringReader(complete)) { string startupLine; while ((startupLine = scan.ReadLine()) != null) if (IsError(startupLine)) { message = startupLine.Length > 240 ? startupLine.Substring(0,240) : startupLine; break; } }
-        if (message != null) SendReport(endpoint, args[4], args[5], args[6], args[7], message, complete);
+        if (message != null) SendReport(endpoint, args[4], args[5], args[6], args[7], Redact(message), complete);
       }
     } catch { }
     return 0;
