@@ -68,7 +68,7 @@ sealed class Site : IDisposable
     public readonly string Root = Support.Temp();
     public readonly string Data = Support.Temp();
     public readonly string Game = Support.Temp();
-    public readonly string Legacy = Support.Temp();
+    public readonly string Legacy = Path.Combine(Support.Temp(), "Mods");
     public readonly string Bridge = Support.Temp();
     public readonly int Port = Support.FreePort();
     public readonly List<Progress> Stages = [];
