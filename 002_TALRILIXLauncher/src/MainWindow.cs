@@ -80,7 +80,7 @@ public sealed class MainWindow : Window
     {
         Brand(setup);
         page.Children.Add(Label(new TextBlock { TextWrapping = TextWrapping.Wrap }, "setupIntro"));
-        page.Children.Add(Action("installLauncher", async () =>
+        page.Children.Add(JobButton("installLauncher", async () =>
         {
             var installed = await Installation.Install(processPath, setup);
             Process.Start(new ProcessStartInfo(installed) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(installed)! })?.Dispose();
@@ -93,7 +93,7 @@ public sealed class MainWindow : Window
     {
         Brand(installed);
         page.Children.Add(Label(new TextBlock { TextWrapping = TextWrapping.Wrap }, "uninstallConfirm"));
-        page.Children.Add(Row(Action("uninstall", async () => { await Installation.Remove(installed, processPath); Close(); }, true), Action("cancel", () => { Close(); return Task.CompletedTask; })));
+        page.Children.Add(Row(JobButton("uninstall", async () => { await Installation.Remove(installed, processPath); Close(); }, true), JobButton("cancel", () => { Close(); return Task.CompletedTask; })));
         page.Children.Add(message);
     }
 
@@ -111,15 +111,15 @@ public sealed class MainWindow : Window
         var settings = engine.Settings.Value;
         if (!Smoke && (!settings.DiagnosticsConsentAsked || settings.DiagnosticsConsentVersion < 1)) await Consent();
         page.Children.Add(server);
-        page.Children.Add(Row(Action("play", () => engine.Check(true), true), Action("check", () => engine.Check(false)), Action("fullCheck", () => engine.Check(false, true)),
-            Action("removeMods", () => engine.Maintain(false)), Action("restoreMods", () => engine.Maintain(true))));
+        page.Children.Add(Row(JobButton("play", () => engine.Check(true), true), JobButton("check", () => engine.Check(false)), JobButton("fullCheck", () => engine.Check(false, true)),
+            JobButton("removeMods", () => engine.Maintain(false)), JobButton("restoreMods", () => engine.Maintain(true))));
         page.Children.Add(progress);
         page.Children.Add(stage);
         page.Children.Add(message);
 
         var folder = Control(new TextBox { Text = settings.GamePath, MinWidth = 480 }, "gameFolderLabel");
         folder.LostFocus += async (_, _) => { settings.GamePath = folder.Text.Trim(); await Save(); };
-        var browse = Action("browse", async () =>
+        var browse = JobButton("browse", async () =>
         {
             var picker = new FolderPicker();
             picker.FileTypeFilter.Add("*");
@@ -142,7 +142,7 @@ public sealed class MainWindow : Window
         };
         page.Children.Add(language);
         var password = Control(new PasswordBox { MinWidth = 280, Visibility = settings.PasswordCipher.Length > 0 ? Visibility.Visible : Visibility.Collapsed }, "serverPassword");
-        password.LostFocus += async (_, _) =>
+        password.PasswordChanged += async (_, _) =>
         {
             try { engine.Settings.SetPassword(password.Password); await engine.Settings.Save(); }
             catch (Exception error) { Show(error); }
@@ -292,7 +292,7 @@ public sealed class MainWindow : Window
         return control;
     }
 
-    Button Action(string key, Func<Task> job, bool accent = false)
+    Button JobButton(string key, Func<Task> job, bool accent = false)
     {
         var button = new Button { Style = accent ? (Style)Application.Current.Resources["AccentButtonStyle"] : null };
         button.Click += async (_, _) => await Run(job);
