@@ -34,6 +34,16 @@ if (read == 0) throw new EndOfStreamException();
 await output.WriteAsync(buffer.AsMemory(0, read));
 remaining -= read;
 }
+await WriteBlock(output, bundle);
+output.Flush(true);
+}
+
+/// <summary>
+/// Appends the bundle block (gzip JSON payload and footer) at the stream's position; the server
+/// toolkit's packer writes setup files with it too.
+/// </summary>
+public static async Task WriteBlock(Stream output, Bundle bundle)
+{
 using var payload = new MemoryStream();
 using (var gzip = new GZipStream(payload, CompressionLevel.SmallestSize, true))
 {
@@ -49,7 +59,6 @@ BinaryPrimitives.WriteInt64LittleEndian(footer.AsSpan(16, 8), encoded.Length);
 SHA256.HashData(encoded).CopyTo(footer, 24);
 await output.WriteAsync(encoded);
 await output.WriteAsync(footer);
-output.Flush(true);
 }
 
 public static async Task<Bundle?> Read(string executable)

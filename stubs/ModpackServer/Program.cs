@@ -1,8 +1,5 @@
 // Stand-in for the server toolkit: `serve` runs its web side on loopback, `pack` makes a
 // bundle-carrying launcher the way the toolkit makes a setup exe.
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text;
 using TALRILIX.ClientCore;
 using TALRILIX.ModpackServer;
@@ -52,17 +49,9 @@ namespace TALRILIX.ModpackServer
                     if (File.Exists(locale)) bundle.Locales[language] = Json.Read<Locale>(await File.ReadAllTextAsync(locale));
                 }
             }
-            using var payload = new MemoryStream();
-            using (var gzip = new GZipStream(payload, CompressionLevel.SmallestSize, true)) gzip.Write(Encoding.UTF8.GetBytes(Json.Write(bundle)));
-            var encoded = payload.ToArray();
-            var footer = new byte[56];
-            Encoding.ASCII.GetBytes("7D2DCLIENTPKG1").CopyTo(footer, 0);
-            BinaryPrimitives.WriteInt64LittleEndian(footer.AsSpan(16, 8), encoded.Length);
-            SHA256.HashData(encoded).CopyTo(footer, 24);
             File.Copy(exe, output, true);
             await using var file = new FileStream(output, FileMode.Append, FileAccess.Write);
-            await file.WriteAsync(encoded);
-            await file.WriteAsync(footer);
+            await Embedded.WriteBlock(file, bundle);
         }
     }
 }

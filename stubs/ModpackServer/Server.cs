@@ -28,7 +28,8 @@ public sealed class Server(string site, int port) : IDisposable
 
     async Task Build()
     {
-        var hashes = new Hashes(Path.Combine(Path.GetTempPath(), "modpack-server-" + Guid.NewGuid().ToString("N")));
+        // Never flushed: every hash is taken from the files on disk.
+        var hashes = new Hashes(site);
         var manifest = new Manifest { Schema = 3, BuiltinModPolicy = "game-owned", PackId = profile.Modpack.PackId, PackVersion = DateTime.UtcNow.ToString("yyyyMMddHHmmss"), GameHost = profile.Server.Host, GamePort = profile.Server.Port, GamePasswordRequired = File.Exists(Path.Combine(site, "pack", "password-required")) };
         var mods = Path.Combine(site, "pack", "mods");
         foreach (var folder in Directory.Exists(mods) ? Directory.GetDirectories(mods).Order(StringComparer.Ordinal).ToArray() : [])
