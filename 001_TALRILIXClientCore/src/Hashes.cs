@@ -39,7 +39,11 @@ public sealed class Hashes(string root)
     public async Task<string> FileHash(string path, bool requireSource = false)
     {
         Paths.Plain(path);
-        var info = new FileInfo(Path.GetFullPath(path));
+        return await Hash(new FileInfo(Path.GetFullPath(path)), requireSource);
+    }
+
+    private async Task<string> Hash(FileInfo info, bool requireSource)
+    {
         var entries = await Cache();
         if (!requireSource && entries.TryGetValue(info.FullName, out var known) && known.Length == info.Length && known.Written == info.LastWriteTimeUtc.Ticks && Paths.Hash(known.Hash))
             return known.Hash;
@@ -54,10 +58,12 @@ public sealed class Hashes(string root)
     public async Task<string> DirectoryHash(string directory, bool requireSource = false)
     {
         using var digest = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        // Paths.Files has already refused reparse points on every file it returns.
         foreach (var file in Paths.Files(directory))
         {
             var relative = Path.GetRelativePath(directory, file).Replace('\\', '/');
-            digest.AppendData(Encoding.UTF8.GetBytes(relative + "\n" + new FileInfo(file).Length + "\n" + await FileHash(file, requireSource) + "\n"));
+            var info = new FileInfo(Path.GetFullPath(file));
+            digest.AppendData(Encoding.UTF8.GetBytes(relative + "\n" + info.Length + "\n" + await Hash(info, requireSource) + "\n"));
         }
         return Convert.ToHexStringLower(digest.GetHashAndReset());
     }
