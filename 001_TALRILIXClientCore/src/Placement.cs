@@ -273,10 +273,13 @@ public sealed class Placement
             await Json.Save(JournalFile, j);
             AssertIdle();
             await Move(stage, destination);
-            // Rehashing after the move catches changes made in place; throwing here rolls back
-            // through the journal.
+            // Rehashing after the move catches changes made in place; the changed copy goes back to
+            // the stage, so rolling back through the journal sets it aside and restores the old copies.
             if (await Hashes.DirectoryHash(destination, requireSource: true) != mod.Sha256)
+            {
+                await Move(destination, stage);
                 throw new ClientFailure("modIntegrity");
+            }
             j.State = "committed";
             await Json.Save(JournalFile, j);
             // With the state committed, this call only removes the journal.
