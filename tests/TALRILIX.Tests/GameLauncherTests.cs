@@ -14,7 +14,7 @@ namespace TALRILIX.Tests;
 public class GameLauncherTests
 {
     static string Exe([System.Runtime.CompilerServices.CallerFilePath] string source = "") =>
-        Directory.GetFiles(Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "003_part", "bin")), "GameLauncher.exe", SearchOption.AllDirectories)
+        Directory.GetFiles(Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "GameLauncher", "bin")), "GameLauncher.exe", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
 
     static async Task<(int Code, string Output, string Error)> Mono(string home, params string[] args)
