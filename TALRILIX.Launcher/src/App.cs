@@ -1,18 +1,33 @@
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Markup;
-using Microsoft.UI.Xaml.XamlTypeInfo;
-
-namespace TALRILIX.Launcher;
-
-// What a XAML build would generate for App: the control resources and the type information that
-// WinUI asks the application for.
-public partial class App : IXamlMetadataProvider
+namespace TALRILIX.Launcher
 {
-    readonly XamlControlsXamlMetaDataProvider provider = new();
+    public partial class App : global::Microsoft.UI.Xaml.Application
+    {
+        private global::Microsoft.UI.Xaml.Window? window;
 
-    void InitializeComponent() => Resources.MergedDictionaries.Add(new XamlControlsResources());
+        internal static global::Microsoft.UI.Xaml.Window? ActiveWindow { get; private set; }
 
-    public IXamlType GetXamlType(Type type) => provider.GetXamlType(type);
-    public IXamlType GetXamlType(string fullName) => provider.GetXamlType(fullName);
-    public XmlnsDefinition[] GetXmlnsDefinitions() => provider.GetXmlnsDefinitions();
+        public App()
+        {
+            this.UnhandledException += (_, e) =>
+            {
+                Program.SmokeFailure(e.Exception);
+            };
+            InitializeComponent();
+        }
+
+        protected override void OnLaunched(global::Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
+        {
+            try
+            {
+                this.window = new MainWindow();
+                App.ActiveWindow = this.window;
+                this.window.Activate();
+            }
+            catch (global::System.Exception ex)
+            {
+                Program.SmokeFailure(ex);
+                throw;
+            }
+        }
+    }
 }
