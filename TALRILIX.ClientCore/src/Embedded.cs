@@ -12,8 +12,8 @@ public static async Task WriteRuntime(string source, string target, Bundle bundl
 if (bundle.Purpose != "launcher") throw new ClientFailure("profileInvalid");
 // Reading first proves the source already carries a valid block, so the footer read below can be
 // trusted.
-var checker = await Read(source) ?? throw new ClientFailure("profileInvalid");
-if (checker.Profile.ProfileId != bundle.Profile.ProfileId) throw new ClientFailure("profileInvalid");
+var carried = await Read(source) ?? throw new ClientFailure("profileInvalid");
+if (carried.Profile.ProfileId != bundle.Profile.ProfileId) throw new ClientFailure("profileInvalid");
 await using var input = File.OpenRead(source);
 // Footer layout: 16-byte ASCII marker (zero-padded), 8-byte little-endian payload length at 16,
 // 32-byte SHA-256 of the compressed payload at 24; 56 bytes total.

@@ -88,14 +88,14 @@ namespace TALRILIX.ClientCore
             Directory.CreateDirectory(common);
             // Holding this lock with FileShare.None serialises installs across all profiles; a
             // second install fails while the file is open.
-            using var idle = new FileStream(Path.Combine(common, "game-operation.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            using var gameLock = new FileStream(Path.Combine(common, "game-operation.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             var p = bundle.Profile;
             var root = Root(p);
             Paths.Plain(root);
             Directory.CreateDirectory(root);
             // This per-profile lock is held until Install returns, through placement and
             // registration.
-            using var operation = new FileStream(Path.Combine(root, ".install.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            using var installLock = new FileStream(Path.Combine(root, ".install.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             var target = Path.Combine(root, "Launcher.exe");
             // An existing launcher whose embedded profile is missing or belongs to another profile
             // is not overwritten.
@@ -301,11 +301,11 @@ namespace TALRILIX.ClientCore
             // copy may remove.
             var bundle = await Embedded.Read(current) ?? throw new ClientFailure("profileInvalid");
             var target = Path.Combine(Root(bundle.Profile), "Launcher.exe");
-            var temporary = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "7TALRILIX-Client-Launcher", "Profiles", bundle.Profile.ProfileId, "Uninstall");
             // Only a copy in this profile's Uninstall folder with a GUID file name, as Remove
             // creates it, may finish removal.
-            if (!string.Equals(Path.GetDirectoryName(current), temporary, StringComparison.OrdinalIgnoreCase) ||
+            if (!string.Equals(Path.GetDirectoryName(current), directory, StringComparison.OrdinalIgnoreCase) ||
                 !Guid.TryParse(Path.GetFileNameWithoutExtension(current), out _))
             {
                 throw new ClientFailure("unsafePath");

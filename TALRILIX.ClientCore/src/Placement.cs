@@ -57,7 +57,7 @@ public sealed class Placement
     public List<Old> Locations(string folder)
     {
         if (!Paths.Folder(folder)) throw new ClientFailure("unsafePath");
-        List<Old> o = [];
+        List<Old> found = [];
         for (var i = 0; i < Roots.Length; i++)
         {
             Paths.Plain(Roots[i]);
@@ -67,10 +67,10 @@ public sealed class Placement
             {
                 Paths.Plain(path);
                 if (!Directory.Exists(path) || Paths.Builtin(path)) throw new ClientFailure("unsafePath");
-                o.Add(new Old { Root = i, Folder = Path.GetFileName(path) });
+                found.Add(new Old { Root = i, Folder = Path.GetFileName(path) });
             }
         }
-        return o;
+        return found;
     }
 
     private string LegacyBackupDirectory(int index) =>

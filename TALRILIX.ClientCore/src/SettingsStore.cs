@@ -58,11 +58,11 @@ public sealed class SettingsStore
     // Single-use, exact-match and time-limited.
     public ResumeIntent? TakeResume(string nonce, string profileId, string version)
     {
-        var r = Value.Resume;
+        var resume = Value.Resume;
         Value.Resume = null;
-        var age = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - (r?.CreatedAt ?? 0);
-        return r is null || !Guid.TryParse(nonce, out _) || r.Nonce != nonce ||
-            r.ProfileId != profileId || r.Version != version || r.GamePath != Value.GamePath ||
-            age < 0 || age > 600_000 ? null : r;
+        var age = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - (resume?.CreatedAt ?? 0);
+        return resume is null || !Guid.TryParse(nonce, out _) || resume.Nonce != nonce ||
+            resume.ProfileId != profileId || resume.Version != version || resume.GamePath != Value.GamePath ||
+            age < 0 || age > 600_000 ? null : resume;
     }
 }
