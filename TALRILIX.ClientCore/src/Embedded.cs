@@ -47,8 +47,7 @@ public static async Task WriteBlock(Stream output, Bundle bundle)
 using var payload = new MemoryStream();
 using (var gzip = new GZipStream(payload, CompressionLevel.SmallestSize, true))
 {
-var data = Encoding.UTF8.GetBytes(Json.Write(bundle));
-gzip.Write(data);
+gzip.Write(Encoding.UTF8.GetBytes(Json.Write(bundle)));
 }
 var encoded = payload.ToArray();
 var footer = new byte[56];

@@ -130,7 +130,7 @@ public sealed class Engine : IDisposable
         foreach (var (kind, raw) in new[] { ("background", next.Theme.BackgroundUrl), ("icon", next.Theme.IconUrl) })
         {
             if (raw.Length == 0) continue;
-            var uri = new Uri(Network.Address(Profile.Updates.ProfileUrl), raw!);
+            var uri = new Uri(Network.Address(Profile.Updates.ProfileUrl), raw);
             // Theme assets must come from the same scheme, host and port as the profile URL; any
             // other origin fails the whole refresh.
             if (uri.GetLeftPart(UriPartial.Authority) != Network.Address(Profile.Updates.ProfileUrl).GetLeftPart(UriPartial.Authority)) throw new ClientFailure("networkUnsafe");
@@ -173,8 +173,7 @@ public sealed class Engine : IDisposable
         Paths.Plain(worldsRoot);
         Directory.CreateDirectory(worldsRoot);
         var destination = Paths.Inside(worldsRoot, world.Folder);
-        var installed = Directory.Exists(destination) && await hashes.DirectoryHash(destination) == world.Sha256;
-        if (installed)
+        if (Directory.Exists(destination) && await hashes.DirectoryHash(destination) == world.Sha256)
         {
             Emit("worldReady", world.Folder, end);
             return;
@@ -371,11 +370,10 @@ public sealed class Engine : IDisposable
                 Directory.CreateDirectory(Path.GetDirectoryName(request)!);
                 if (Settings.Value.AutoConnect)
                 {
-                    var requestPassword = Settings.Password();
                     // The request holds four lines: a Unix millisecond timestamp, host, port and
                     // password, written as UTF-8 without a byte order mark.
                     await File.WriteAllTextAsync(request,
-                        DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + "\n" + manifest.GameHost + "\n" + manifest.GamePort + "\n" + requestPassword,
+                        DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + "\n" + manifest.GameHost + "\n" + manifest.GamePort + "\n" + Settings.Password(),
                         new UTF8Encoding(false));
                 }
                 else if (File.Exists(request))

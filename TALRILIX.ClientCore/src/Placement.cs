@@ -314,7 +314,7 @@ public sealed class Placement
             if (!names.Add(name) || (mode & 0xF000) is 0xA000 or 0x6000 || (entry.ExternalAttributes & 0x0400) != 0)
                 throw new ClientFailure("archiveInvalid");
             Paths.Inside(destination, name);
-            checked { total += entry.Length; };
+            checked { total += entry.Length; }
             // The 17,179,869,184 limit is 16 GiB; the overflow check guards the sum itself.
             if (total > 17_179_869_184 || total > mod.Bytes) throw new ClientFailure("archiveInvalid");
             if (!entry.FullName.EndsWith('/')) files++;
