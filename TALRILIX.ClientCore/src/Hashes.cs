@@ -39,7 +39,7 @@ public sealed class Hashes(string root)
     public async Task<string> FileHash(string path, bool requireSource = false)
     {
         Paths.Plain(path);
-        return await Hash(new FileInfo(Path.GetFullPath(path)), requireSource);
+        return await Hash(new FileInfo(path), requireSource);
     }
 
     private async Task<string> Hash(FileInfo info, bool requireSource)
@@ -62,7 +62,7 @@ public sealed class Hashes(string root)
         foreach (var file in Paths.Files(directory))
         {
             var relative = Path.GetRelativePath(directory, file).Replace('\\', '/');
-            var info = new FileInfo(Path.GetFullPath(file));
+            var info = new FileInfo(file);
             digest.AppendData(Encoding.UTF8.GetBytes(relative + "\n" + info.Length + "\n" + await Hash(info, requireSource) + "\n"));
         }
         return Convert.ToHexStringLower(digest.GetHashAndReset());
